@@ -159,10 +159,10 @@ namespace Autodesk.AutoCAD.EditorInput
             if (answer == null)
                 return new PromptSelectionResult(PromptStatus.Cancel, null);
             string[] words = answer.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            bool all = words.Any(w => w.Equals("ALL", StringComparison.OrdinalIgnoreCase));
             BlockTable bt = (BlockTable)Document.Database.BlockTableId.GetObject(OpenMode.ForRead);
             ObjectId[] ids = ((BlockTableRecord)bt[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForRead))
-                .Where(id => words.Any(w => w.Equals("ALL", StringComparison.OrdinalIgnoreCase)
-                    || w.Equals(id.GetObject(OpenMode.ForRead).Handle.ToString(), StringComparison.OrdinalIgnoreCase)))
+                .Where(id => all || words.Any(w => w.Equals(id.GetObject(OpenMode.ForRead).Handle.ToString(), StringComparison.OrdinalIgnoreCase)))
                 .ToArray();
             if (ids.Length == 0)
                 return new PromptSelectionResult(PromptStatus.Error, null);

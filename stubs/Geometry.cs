@@ -43,13 +43,12 @@ namespace Autodesk.AutoCAD.Geometry
 
     public class CoordinateSystem3d
     {
-        public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
         public Vector3d Zaxis { get; }
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
+        public CoordinateSystem3d(Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
         {
-            Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = zAxis;
+            Xaxis = xAxis; Yaxis = yAxis; Zaxis = zAxis;
         }
     }
 
@@ -127,7 +126,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public CoordinateSystem3d CoordinateSystem3d =>
-            new CoordinateSystem3d(new Point3d(m[3], m[7], m[11]), Apply(1, 0, 0, 0), Apply(0, 1, 0, 0), Apply(0, 0, 1, 0));
+            new CoordinateSystem3d(Apply(1, 0, 0, 0), Apply(0, 1, 0, 0), Apply(0, 0, 1, 0));
 
         internal Vector3d Apply(double x, double y, double z, double w) => new Vector3d(
             m[0] * x + m[1] * y + m[2] * z + m[3] * w,

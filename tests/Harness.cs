@@ -20,7 +20,7 @@ public abstract class Harness : IDisposable
     protected const string Center = "BGH_BLK_DET_CENTER LINES";
     protected readonly Database db = new Database(true, true);
     protected readonly BlockTableRecord ms;
-    private readonly int[] found = { S.Default.volume_width, S.Default.volume_height, S.Default.full_tote_height, S.Default.empty_tote_height };
+    private readonly (int, int, int, int) found = (S.Default.volume_width, S.Default.volume_height, S.Default.full_tote_height, S.Default.empty_tote_height);
     private readonly TextWriter console = Console.Out;
     private readonly StringWriter output = new StringWriter();
 
@@ -37,7 +37,7 @@ public abstract class Harness : IDisposable
     public void Dispose()
     {
         Console.SetOut(console);
-        (S.Default.volume_width, S.Default.volume_height, S.Default.full_tote_height, S.Default.empty_tote_height) = (found[0], found[1], found[2], found[3]);
+        (S.Default.volume_width, S.Default.volume_height, S.Default.full_tote_height, S.Default.empty_tote_height) = found;
         S.Default.Save();
     }
 
