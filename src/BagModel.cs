@@ -499,12 +499,13 @@ namespace CP_Bag
                     DBObjectCollection dbObjectCollection = new DBObjectCollection();
                     dbObjectCollection.Add(polyline);
                     Region region = Region.CreateFromCurves(dbObjectCollection)[0] as Region;
+                    region.TransformBy(mat);
 
                     Solid3d solid3d = new Solid3d();
                     solid3d.SetDatabaseDefaults();
                     solid3d.ExtrudeAlongPath(region, line, 0);
 
-                    solid3d.TransformBy(convMatrix.PostMultiplyBy(mat));
+                    solid3d.TransformBy(convMatrix.PostMultiplyBy(correctionMatrix));
                     solid3d.Layer = Layer_Handler.GetLayer(HostApplicationServices.WorkingDatabase, this.bagLayer);
                     add_volume_to_ms(solid3d);
                 }

@@ -14,16 +14,19 @@ public class CpBagTests : Harness
         BlockReference conveyor = Insert("CONVEYOR", "CONV", null, CenterLine(0, 0, 4000, 0));
         conveyor.Position = new Point3d(10000, 5000, 0);
         conveyor.Rotation = Math.PI / 2;
-        Insert("SIDE", "0", null, CenterLine(0, 0, 2000, 0)).Normal = new Vector3d(0, -1, 0);
+        Arc arc = new Arc(new Point3d(0, 1000, 0), new Vector3d(0, 0, 1), 1000, 1.5 * Math.PI, 2 * Math.PI) { Layer = Center };
+        Insert("SIDE", "0", null, CenterLine(0, 0, 2000, 0), arc).Normal = new Vector3d(0, -1, 0);
         ms.AppendEntity(CenterLine(0, 0, 3000, 0));
 
         Run(new Commands().cmd_cpbag, "ALL\n");
 
-        Assert.Equal(2, Solids.Length);
+        Assert.Equal(3, Solids.Length);
         AssertBox(Solids[0], 9500, 5000, 0, 10500, 9000, 800);
         Assert.Equal("CONV_BAG_800", Solids[0].Layer);
         AssertBox(Solids[1], 0, -500, 0, 2000, 500, 800);
         Assert.Equal("0_BAG_800", Solids[1].Layer);
+        double d = 500 / Math.Sqrt(2);
+        AssertBox(Solids[2], -d, -d, 0, 1000 + d, 1000 + d, 800);
         Assert.True(((LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead)).Has("CONV_BAG_800"));
     }
 
