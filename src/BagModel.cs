@@ -308,10 +308,15 @@ namespace CP_Bag
             {
                 this.centerLineCount++;
                 Point3d p1 = pline.GetPoint3dAt(0);
-                Point3d p2 = pline.GetPoint3dAt(1);
+                // A vertex repeated at the start gives no direction, so the first vertex apart
+                // from p1 and the bulge of the segment leading to it are used.
+                int next = 1;
+                while (next < pline.NumberOfVertices - 1 && p1.DistanceTo(pline.GetPoint3dAt(next)) < 0.001)
+                    next++;
+                Point3d p2 = pline.GetPoint3dAt(next);
                 Point3d p3 = pline.GetPoint3dAt(pline.NumberOfVertices - 1);
                 // create normal from first bulge 
-                double bulge = pline.GetBulgeAt(0);
+                double bulge = pline.GetBulgeAt(next - 1);
 
                 Vector3d norm = new Vector3d(1, 0, 0);
                 if (Math.Abs(bulge) < double.Epsilon)
@@ -529,16 +534,16 @@ namespace CP_Bag
         }
 
         /// <summary>
-        /// Coarse, order-independent key. Absolute coordinates are truncated to integers, summed,
-        /// then rounded down to a multiple of 10. E.g. (12.7, -3.2, 0) gives 12+3+0 = 15, keyed as
-        /// 10.
+        /// Coarse key. Each coordinate is truncated to whole tens, keeping its sign and axis, so
+        /// points along other axes or mirrored about the origin differ. E.g. (12.7, -3.2, 0) is
+        /// keyed as (1, 0, 0). Callers sum the keys of a path's vertices, so order does not matter.
         /// </summary>
         private int hash_point(Point3d p)
         {
-            int x = (int)Math.Abs(p.X);
-            int y = (int)Math.Abs(p.Y);
-            int z = (int)Math.Abs(p.Z);
-            return (x + y + z) / 10 * 10;
+            int x = (int)p.X / 10;
+            int y = (int)p.Y / 10;
+            int z = (int)p.Z / 10;
+            return (x, y, z).GetHashCode();
         }
 
 

@@ -58,14 +58,22 @@ public class CpBagTests : Harness
         Polyline shortPath = new Polyline { Layer = Center };
         shortPath.AddVertexAt(0, new Point2d(0, 3000), 0, 0, 0);
         shortPath.AddVertexAt(1, new Point2d(99, 3000), 0, 0, 0);
+        Polyline repeatedStart = new Polyline { Layer = Center };
+        repeatedStart.AddVertexAt(0, new Point2d(0, 7000), 0, 0, 0);
+        repeatedStart.AddVertexAt(1, new Point2d(0, 7000), 0, 0, 0);
+        repeatedStart.AddVertexAt(2, new Point2d(2000, 7000), 0, 0, 0);
         Insert("CONVEYOR", "CONV", null, CenterLine(0, 0, 4000, 0), samePath, bulged, shortPath,
-            CenterLine(0, 4000, 99, 4000), CenterLine(0, 5000, 4000, 5000, "DIM"), CenterLine(0, 6000, 4000, 6000, "bgh_blk_det_c-line"));
+            CenterLine(0, 4000, 99, 4000), CenterLine(0, 5000, 4000, 5000, "DIM"), CenterLine(0, 6000, 4000, 6000, "bgh_blk_det_c-line"),
+            CenterLine(0, 0, 0, 4000), CenterLine(0, 0, -4000, 0), repeatedStart);
 
         Run(new Commands().cmd_cpbag, "ALL\n");
 
-        Assert.Equal(2, Solids.Length);
+        Assert.Equal(5, Solids.Length);
         AssertBox(Solids[0], 0, -500, 0, 4000, 500, 800);
         AssertBox(Solids[1], 0, 500, 0, 1000, 2500, 800);
+        AssertBox(Solids[2], -500, 0, 0, 500, 4000, 800);
+        AssertBox(Solids[3], -4000, -500, 0, 0, 500, 800);
+        AssertBox(Solids[4], 0, 6500, 0, 2000, 7500, 800);
     }
 
     [Fact]
