@@ -388,6 +388,9 @@ namespace CP_Bag
                 s3d.TransformBy(convMatrix.PostMultiplyBy(correctionMatrix));
                 s3d.Layer = Layer_Handler.GetLayer(HostApplicationServices.WorkingDatabase, this.bagLayer);
                 add_volume_to_ms(s3d);
+                reg.Dispose();
+                col.Dispose();
+                pl.Dispose();
             }
         }
 
@@ -446,6 +449,9 @@ namespace CP_Bag
                     s3d.TransformBy(convMatrix.PostMultiplyBy(correctionMatrix));
                     s3d.Layer = Layer_Handler.GetLayer(HostApplicationServices.WorkingDatabase, this.bagLayer);
                     add_volume_to_ms(s3d);
+                    reg.Dispose();
+                    col.Dispose();
+                    pl.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -513,6 +519,9 @@ namespace CP_Bag
                     solid3d.TransformBy(convMatrix.PostMultiplyBy(correctionMatrix));
                     solid3d.Layer = Layer_Handler.GetLayer(HostApplicationServices.WorkingDatabase, this.bagLayer);
                     add_volume_to_ms(solid3d);
+                    region.Dispose();
+                    dbObjectCollection.Dispose();
+                    polyline.Dispose();
                 }
                 catch (Exception ex)
                 {

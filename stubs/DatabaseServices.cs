@@ -98,7 +98,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class DBObject
+    /// <summary>Dispose releases nothing here: the stand-in holds no native objects.</summary>
+    public abstract class DBObject : IDisposable
     {
         internal abstract string DxfName { get; }
         internal DBObject owner;
@@ -108,6 +109,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
         public void UpgradeOpen() { }
         public void DowngradeOpen() { }
+        public void Dispose() { }
 
         /// <summary>Adds o to this object's database, owned by this object.</summary>
         internal ObjectId Own(DBObject o)
@@ -118,7 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DBObjectCollection : List<DBObject> { }
+    public class DBObjectCollection : List<DBObject>, IDisposable { public void Dispose() { } }
 
     public abstract class SymbolTable : DBObject
     {
