@@ -23,14 +23,14 @@ namespace CP_Bag
             // Only the four keywords below are accepted.
             opts.AllowArbitraryInput = false;
 
-            string kw_1 = "WidthDefault";
-            string kw_2 = "HeightDefault";
-            string kw_3 = "FullToteHeight";
-            string k4_4 = "EmptyToteHeight";
-            opts.Keywords.Add(kw_1);
-            opts.Keywords.Add(kw_2);
-            opts.Keywords.Add(kw_3);
-            opts.Keywords.Add(k4_4);
+            string widthKeyword = "WidthDefault";
+            string heightKeyword = "HeightDefault";
+            string fullToteKeyword = "FullToteHeight";
+            string emptyToteKeyword = "EmptyToteHeight";
+            opts.Keywords.Add(widthKeyword);
+            opts.Keywords.Add(heightKeyword);
+            opts.Keywords.Add(fullToteKeyword);
+            opts.Keywords.Add(emptyToteKeyword);
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             while (true)
             {
@@ -41,12 +41,12 @@ namespace CP_Bag
                 string res = selRes.StringResult;
 
                 // Keyword match ignores case.
-                if (string.Compare(res, kw_1, true) == 0)
+                if (string.Compare(res, widthKeyword, true) == 0)
                 {
-                    bool isRect = User_Handler.TryGetInt("What is the default width of the volume ? ", out int? value, 0);
+                    bool gotInt = User_Handler.TryGetInt("What is the default width of the volume ? ", out int? value, 0);
                     // Zero and negatives are refused, since the getters would read them back as
                     // the built-in default anyway. An invalid reply ends the whole command.
-                    if (!isRect || value == null || value <= 0)
+                    if (!gotInt || value == null || value <= 0)
                     {
                         User_Handler.WriteLine("Invalid input, Program terminated.");
                         return;
@@ -56,10 +56,10 @@ namespace CP_Bag
                     User_Handler.WriteLine(string.Format("Default Baggage Width is set to : {0}.", value.Value));
                     continue;
                 }
-                else if (string.Compare(res, kw_2, true) == 0)
+                else if (string.Compare(res, heightKeyword, true) == 0)
                 {
-                    bool isRect = User_Handler.TryGetInt("What is the default height of the volume ? ", out int? value, 0);
-                    if (!isRect || value == null || value <= 0)
+                    bool gotInt = User_Handler.TryGetInt("What is the default height of the volume ? ", out int? value, 0);
+                    if (!gotInt || value == null || value <= 0)
                     {
                         User_Handler.WriteLine("Invalid input, Program terminated.");
                         return;
@@ -68,10 +68,10 @@ namespace CP_Bag
                     User_Handler.WriteLine(string.Format("Default Baggage Height is set to : {0}.", value.Value));
                     continue;
                 }
-                else if (string.Compare(res, kw_3, true) == 0)
+                else if (string.Compare(res, fullToteKeyword, true) == 0)
                 {
-                    bool isRect = User_Handler.TryGetInt("What is the height of the full tote ? ", out int? value, 0);
-                    if (!isRect || value == null || value <= 0)
+                    bool gotInt = User_Handler.TryGetInt("What is the height of the full tote ? ", out int? value, 0);
+                    if (!gotInt || value == null || value <= 0)
                     {
                         User_Handler.WriteLine("Invalid input, Program terminated.");
                         return;
@@ -80,10 +80,10 @@ namespace CP_Bag
                     User_Handler.WriteLine(string.Format("Full Tote height is set to : {0}.", value.Value));
                     continue;
                 }
-                else if (string.Compare(res, k4_4, true) == 0)
+                else if (string.Compare(res, emptyToteKeyword, true) == 0)
                 {
-                    bool isRect = User_Handler.TryGetInt("What is the height of the empty tote ? ", out int? value, 0);
-                    if (!isRect || value == null || value <= 0)
+                    bool gotInt = User_Handler.TryGetInt("What is the height of the empty tote ? ", out int? value, 0);
+                    if (!gotInt || value == null || value <= 0)
                     {
                         User_Handler.WriteLine("Invalid input, Program terminated.");
                         return;
