@@ -465,37 +465,35 @@ namespace CP_Bag
         /// </summary>
         private void model_based_on_arc(ObjectId id, int w, int h)
         {
-            Arc line = tr.GetObject(id, OpenMode.ForRead) as Arc;
-            if (line == null)
+            Arc arc = tr.GetObject(id, OpenMode.ForRead) as Arc;
+            if (arc == null)
                 return;
-            string layer = line.Layer.Trim();
+            string layer = arc.Layer.Trim();
             if (layer.ToUpper().Equals("BGH_BLK_DET_CENTER LINES") || layer.Equals("BGH_BLK_DET_C-LINE"))
             {
                 this.centerLineCount++;
-                Point3d sp = line.StartPoint;
                 // Ends are compared in the arc's own coordinate system. The nearer end becomes the
                 // profile position, and the chord towards the other end sets the profile normal.
-                Point3d p1 = sp.TransformBy(line.Ecs.Inverse());
-                Point3d ep = line.EndPoint;
-                Point3d p2 = ep.TransformBy(line.Ecs.Inverse());
-                Point3d point;
-                Point3d p6;
+                Point3d p1 = arc.StartPoint.TransformBy(arc.Ecs.Inverse());
+                Point3d p2 = arc.EndPoint.TransformBy(arc.Ecs.Inverse());
+                Point3d nearEnd;
+                Point3d farEnd;
                 if (p1.DistanceTo(default(Point3d)) > p2.DistanceTo(default(Point3d)))
                 {
-                    point = p2.TransformBy(line.Ecs);
-                    p6 = p1.TransformBy(line.Ecs);
+                    nearEnd = p2.TransformBy(arc.Ecs);
+                    farEnd = p1.TransformBy(arc.Ecs);
                 }
                 else
                 {
-                    point = p1.TransformBy(line.Ecs);
-                    p6 = p2.TransformBy(line.Ecs);
+                    nearEnd = p1.TransformBy(arc.Ecs);
+                    farEnd = p2.TransformBy(arc.Ecs);
                 }
                 // Arcs whose nearer end is more than 500 units from the block origin are skipped.
-                if (point.DistanceTo(default(Point3d)) > 500.0)
+                if (nearEnd.DistanceTo(default(Point3d)) > 500.0)
                 {
                     return;
                 }
-                Vector3d norm = point.GetVectorTo(p6);
+                Vector3d norm = nearEnd.GetVectorTo(farEnd);
                 Polyline polyline = new Polyline();
                 polyline.SetDatabaseDefaults();
                 polyline.AddVertexAt(0, new Point2d(w / 2, 0), 0, 0, 0);
@@ -504,7 +502,7 @@ namespace CP_Bag
                 polyline.AddVertexAt(3, new Point2d(-w / 2, 0), 0, 0, 0);
                 polyline.Closed = true;
                 polyline.Normal = norm;
-                Matrix3d mat = Matrix3d.Displacement(point.GetAsVector());
+                Matrix3d mat = Matrix3d.Displacement(nearEnd.GetAsVector());
                 try
                 {
                     DBObjectCollection dbObjectCollection = new DBObjectCollection();
@@ -514,7 +512,7 @@ namespace CP_Bag
 
                     Solid3d solid3d = new Solid3d();
                     solid3d.SetDatabaseDefaults();
-                    solid3d.ExtrudeAlongPath(region, line, 0);
+                    solid3d.ExtrudeAlongPath(region, arc, 0);
 
                     solid3d.TransformBy(convMatrix.PostMultiplyBy(correctionMatrix));
                     solid3d.Layer = Layer_Handler.GetLayer(HostApplicationServices.WorkingDatabase, this.bagLayer);
