@@ -297,8 +297,7 @@ namespace CP_Bag
             Polyline pline = tr.GetObject(id, OpenMode.ForRead) as Polyline;
             if (pline == null)
                 return;
-            double polyLength = pline.Length;
-            if (polyLength < 100)
+            if (pline.Length < 100)
                 return;
 
             string layer = pline.Layer.Trim();
@@ -314,7 +313,6 @@ namespace CP_Bag
                 while (next < pline.NumberOfVertices - 1 && p1.DistanceTo(pline.GetPoint3dAt(next)) < 0.001)
                     next++;
                 Point3d p2 = pline.GetPoint3dAt(next);
-                Point3d p3 = pline.GetPoint3dAt(pline.NumberOfVertices - 1);
                 // create normal from first bulge 
                 double bulge = pline.GetBulgeAt(next - 1);
 
@@ -555,7 +553,7 @@ namespace CP_Bag
 
 
 
-        private bool removeDumplicatedVertex(Polyline pline)
+        private bool removeDuplicatedVertex(Polyline pline)
         {
             for (int i = pline.NumberOfVertices - 1; i > 0; i--)
             {
